@@ -58,7 +58,7 @@ public class HypeTrainBitBox : HypeTrainBox {
 					// Optimized assuming it will usually go to the first bit unless very small amount
 					foreach (HypeTrainBit bitPrototype in m_bitPrototypes) {
 						int bitValue = bitPrototype.BitValue;
-						if (bitValue <= amountToSpawn) {
+						if (bitValue <= amountToSpawn && cap > 0) {
 							amountToSpawn -= bitValue;
 							--cap;
 

@@ -7,8 +7,8 @@ using UnityEngine;
 public class HypeTrainBitBoxPlayerCollider : MonoBehaviour {
 	[SerializeField, Min(0.001f)] private float m_defaultRadius = 8.0f;
 
-	private SphereCollider m_collider;
-	private CircleCollider2D m_collider2D;
+	[SerializeField] private SphereCollider m_collider;
+	[SerializeField] private CircleCollider2D m_collider2D;
 	private HypeTrainBitBox m_owner;
 	private Transform m_playerRoot;
 	private float m_setRadius;
