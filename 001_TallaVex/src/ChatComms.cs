@@ -7,7 +7,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using Unity.Collections;
 using UnityEngine;
 
 namespace TallaVex

@@ -340,9 +340,9 @@ namespace TallaVex
             CrowdControlMod.Instance = this;
             mls = BepInEx.Logging.Logger.CreateLogSource(modName);
             mls.LogInfo("Loaded EvveTix.CrowdControl. Patching.");
-            // The first call applies the nested patch classes plus RunEffects. The bare PatchAll
-            // that follows scans the whole assembly, which includes those same classes.
-            this.harmony.PatchAll(typeof(CrowdControlMod));
+            // The first call applies RunEffects. The bare PatchAll that follows scans the whole
+            // assembly for the nested patch classes.
+            this.harmony.CreateClassProcessor(typeof(CrowdControlMod)).Patch();
 
             harmony.PatchAll();
             mls.LogInfo("Initializing Crowd Control");

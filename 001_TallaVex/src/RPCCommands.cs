@@ -2,14 +2,11 @@ using Photon.Pun;
 using Photon.Realtime;
 using HarmonyLib;
 using UnityEngine;
-using ExitGames.Client.Photon;
 using System;
-using Hashtable = ExitGames.Client.Photon.Hashtable;
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using Photon.Pun.UtilityScripts;
-using static TallaVex.PriroTiaMod;
+using static TallaVex.CrowdControlMod;
 using System.Reflection;
 using System.Collections;
 using static TallaVex.RPCCommands.MessageHandler;
@@ -304,7 +301,7 @@ namespace TallaVex
 						switch (message.type)
 						{ 
 							case "spawn_collectable":
-							SpawnCollectableEffect.Trigger(message);
+							SpawnCustomItemEffect.Trigger(message);
 							break;
 
 							case "spawn_custom":

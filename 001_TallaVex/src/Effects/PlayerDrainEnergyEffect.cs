@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using CrowdControl.Common;
 using MyBox;
 using UnityEngine;
 

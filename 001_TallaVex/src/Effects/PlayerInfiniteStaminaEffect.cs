@@ -1,5 +1,4 @@
 using System.Threading;
-using CrowdControl.Common;
 
 namespace TallaVex.Effects
 {

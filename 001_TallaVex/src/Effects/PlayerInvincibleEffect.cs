@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using CrowdControl.Common;
 using Photon.Pun;
 
 namespace TallaVex.Effects
@@ -21,6 +20,9 @@ namespace TallaVex.Effects
             int localActorID = PhotonNetwork.LocalPlayer?.ActorNumber ?? -1;
             if (localActorID == -1)
                 return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, $"Cannot make player invincible when they are dead.");
+
+            if (TimedThread.isRunning(TimedType.INVINCIBLE))
+                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_RETRY);
 
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -63,11 +65,6 @@ namespace TallaVex.Effects
             });
 
             bool success = tcs.Task.Result;
-            // Checked after the timer may have started, so even a fresh success is reported as
-            // RETRY, because INVINCIBLE is now running.
-            if (TimedThread.isRunning(TimedType.INVINCIBLE))
-                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_RETRY);
-
             return new CrowdResponse(request.GetReqID(), success ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE, success ? "" : responseMessage);
         }
     }

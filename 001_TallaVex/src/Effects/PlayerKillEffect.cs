@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using UnityEngine;
-using Steamworks;
 using Photon.Pun;
 
 namespace TallaVex.Effects

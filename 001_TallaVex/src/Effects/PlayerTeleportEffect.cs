@@ -19,16 +19,13 @@ namespace TallaVex.Effects
         public override CrowdResponse Execute()
         {
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var teleportTarget = HelperUtils.FindRandomAvatar(PhotonNetwork.LocalPlayer.ActorNumber).Result;
 
             CrowdControlMod.ActionQueue.Enqueue(() =>
             {
                 try
                 {
                     var playerController = Singleton<PlayerController>.Instance;
-
-                    // Result waits on the lookup inside the queued action, so that thread is held
-                    // until the lookup completes.
-                    var teleportTarget = HelperUtils.FindRandomAvatar(PhotonNetwork.LocalPlayer.ActorNumber).Result;
 
                     if (teleportTarget == null)
                     {

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using BepInEx.Bootstrap;
 using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using Random = System.Random;
-using Steamworks;
 using UnityEngine;
 
 namespace TallaVex.Effects

@@ -1,8 +1,7 @@
-using CrowdControl.Common;
 using MyBox;
 using Photon.Pun;
-using MessageHandler = RPCCommands.MessageHandler;
-using NetworkMessage = RPCCommands.MessageHandler.NetworkMessage;
+using MessageHandler = TallaVex.RPCCommands.MessageHandler;
+using NetworkMessage = TallaVex.RPCCommands.MessageHandler.NetworkMessage;
 using System;
 using System.Collections.Generic;
 using System.Linq;

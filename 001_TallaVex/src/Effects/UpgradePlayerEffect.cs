@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
-using Steamworks;
 using System.Threading.Tasks;
 using HarmonyLib;
 using MyBox;
