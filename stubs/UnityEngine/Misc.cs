@@ -21,9 +21,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }
 
@@ -57,9 +54,6 @@ namespace UnityEngine
         public void AddClip(string stateName, float length, string endEvent = null, bool loop = false) =>
             clips[StringToHash(stateName)] = new Clip { length = length, endEvent = endEvent, loop = loop };
 
-        /// <summary>Stand-in API: the state playing now, 0 when none.</summary>
-        public int CurrentState => playing ? state : 0;
-
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
             state = stateNameHash;
@@ -67,8 +61,6 @@ namespace UnityEngine
             time = (clip?.length ?? 0) * normalizedTime;
             playing = true;
         }
-
-        public void Play(string stateName) => Play(StringToHash(stateName), 0, 0);
 
         public void StopPlayback() => playing = false;
 
@@ -94,8 +86,6 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         private float volumeValue = 1f;
-        public AudioClip clip;
-        public bool loop;
         public bool isPlaying { get; private set; }
 
         /// <summary>Stand-in API: one-shot clips played so far.</summary>
@@ -136,9 +126,7 @@ namespace UnityEngine
         }
 
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : Color.clear;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
     }
 
     public class Renderer : Component
@@ -175,20 +163,13 @@ namespace UnityEngine
             if (!loaded.TryGetValue(name, out GameObject go)) loaded[name] = go = GameObject.CreateAsset(objectName);
             return go as T;
         }
-
-        public void Unload(bool unloadAllLoadedObjects) => assets.Clear();
     }
 
     /// <summary>Kept in memory for the process.</summary>
     public static class PlayerPrefs
     {
-        private static readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public static bool HasKey(string key) { lock (values) return values.ContainsKey(key); }
+        private static readonly Dictionary<string, string> values = new Dictionary<string, string>();
         public static void SetString(string key, string value) { lock (values) values[key] = value; }
-        public static string GetString(string key, string defaultValue = "") { lock (values) return values.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
-        public static void SetInt(string key, int value) { lock (values) values[key] = value; }
-        public static int GetInt(string key, int defaultValue = 0) { lock (values) return values.TryGetValue(key, out object v) && v is int i ? i : defaultValue; }
-        public static void DeleteKey(string key) { lock (values) values.Remove(key); }
-        public static void Save() { }
+        public static string GetString(string key, string defaultValue = "") { lock (values) return values.TryGetValue(key, out string v) ? v : defaultValue; }
     }
 }

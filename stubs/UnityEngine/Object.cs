@@ -22,8 +22,6 @@ namespace UnityEngine
             set { if (this is Component c && !(c.gameObject is null)) c.gameObject.objectName = value; else objectName = value; }
         }
 
-        public int GetInstanceID() => id;
-
         private static bool IsNull(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
@@ -38,8 +36,6 @@ namespace UnityEngine
             if (IsNull(obj)) return;
             EngineLoop.ScheduleDestroy(obj, t);
         }
-
-        public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -80,14 +76,11 @@ namespace UnityEngine
         public string tag = "Untagged";
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
-
-        public GameObject(string name, params Type[] components)
+        public GameObject(string name)
         {
             this.name = name;
             AddComponentInternal(typeof(Transform));
             EngineLoop.Register(this);
-            foreach (Type t in components) AddComponent(t);
         }
 
         /// <summary>Stand-in API: a GameObject standing for a prefab asset. It, and whatever is parented
@@ -117,13 +110,11 @@ namespace UnityEngine
 
         internal void SetActiveSilently(bool value) => activeSelfValue = value;
 
-        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-
-        public Component AddComponent(Type type)
+        public T AddComponent<T>() where T : Component
         {
-            Component c = AddComponentInternal(type);
+            Component c = AddComponentInternal(typeof(T));
             if (activeInHierarchy) EngineLoop.Awaken(c);
-            return c;
+            return (T)c;
         }
 
         internal Component AddComponentInternal(Type type)
@@ -137,7 +128,6 @@ namespace UnityEngine
         internal Component[] ComponentsSnapshot() { lock (components) return components.Where(c => !c.destroyed).ToArray(); }
 
         public T GetComponent<T>() => ComponentsSnapshot().OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => ComponentsSnapshot().FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => ComponentsSnapshot().OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -145,16 +135,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             transform.SelfAndDescendants().Where(t => includeInactive || t.gameObject.activeInHierarchy)
                 .SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; !(t is null); t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
 
         /// <summary>Calls the method of that name on every behaviour of this object.</summary>
         public void SendMessage(string methodName, object value = null) => EngineLoop.Send(this, methodName, value);
@@ -170,12 +150,9 @@ namespace UnityEngine
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string tag) => gameObject.tag == tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public void SendMessage(string methodName, object value = null) => gameObject.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component
@@ -215,7 +192,6 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) => coroutines.RemoveAll(c => c.routine == routine);
         public void StopCoroutine(Coroutine routine) => coroutines.Remove(routine);
-        public void StopAllCoroutines() => coroutines.Clear();
     }
 
     /// <summary>The engine's serializer as Instantiate uses it.</summary>
