@@ -13,19 +13,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 [Collection("TestEffectPack")]
-public class EffectTests : IDisposable
+public class EffectTests : PackTest
 {
-    private readonly Scene scene = Scene.Build();
-    private PlayerController Player => scene.Player;
-
-    public void Dispose()
-    {
-        Base.giantEnemies = Base.tinyEnemies = Base.invin = Base.invinE = Base.invert = false;
-        Base.veeringBullets = Base.shiftingBullets = Base.fastBullets = Base.slowBullets = false;
-        Base.fastRolls = Base.slowRolls = Base.disableRolls = false;
-        Base.shift = 0;
-    }
-
     /// <summary>Buys an instant effect (or a whole timed one) and returns its answer.</summary>
     private EffectResult Buy(string id) => scene.Buy(id).Result;
 

@@ -9,19 +9,8 @@ using WarpWorld.CrowdControl;
 using Xunit;
 
 [Collection("TestEffectPack")]
-public class RuleTests : IDisposable
+public class RuleTests : PackTest
 {
-    private readonly Scene scene = Scene.Build();
-    private PlayerController Player => scene.Player;
-
-    public void Dispose()
-    {
-        Base.giantEnemies = Base.tinyEnemies = Base.invin = Base.invinE = Base.invert = false;
-        Base.veeringBullets = Base.shiftingBullets = Base.fastBullets = Base.slowBullets = false;
-        Base.fastRolls = Base.slowRolls = Base.disableRolls = false;
-        Base.shift = 0;
-    }
-
     /// <summary>The first answer only: the framework gives up at once instead of retrying.</summary>
     private EffectResult Answer(string id)
     {
