@@ -117,8 +117,7 @@ namespace UnityEngine
             if (m == null || (args != null && !m.GetParameters()[0].ParameterType.IsInstanceOfType(arg))) return;
             try
             {
-                object result = m.Invoke(c, args);
-                if (result is IEnumerator routine && c is MonoBehaviour mb) mb.StartCoroutine(routine);
+                m.Invoke(c, args);
             }
             catch (TargetInvocationException e)
             {
