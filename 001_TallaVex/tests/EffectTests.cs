@@ -39,7 +39,7 @@ public class EffectTests
         scene.Health.Health = 25;
         Assert.Equal(Failure, scene.Status("hurt"));
         scene.Health.Health = 80;
-        scene.Status("invincible", 1000);
+        scene.Status("invincible", Scene.Timed);
         Assert.Equal(Failure, scene.Status("hurt"));
         Assert.Equal(80, scene.Health.Health);
     }
@@ -48,10 +48,10 @@ public class EffectTests
     public void Kill_KillsTheAvatar_RefusedInvincibleOrInCooldown_RetriedWhilePraising()
     {
         using var scene = new Scene();
-        scene.Status("praise");
-        scene.Status("invincible", 1000);
+        scene.Status("invincible", Scene.Timed);
         Assert.Equal(Failure, scene.Status("kill"));
         scene.Until(() => !TimedThread.isRunning(TimedType.INVINCIBLE));
+        scene.Status("praise");
         Assert.Equal(Retry, scene.Status("kill"));
         scene.Until(() => !TimedThread.isRunning(TimedType.PRAISE));
 
@@ -80,23 +80,23 @@ public class EffectTests
     public void Invincible_TurnsGodModeOn_RetriedWhileRunning_RefusedWhileDead()
     {
         using var scene = new Scene();
-        Assert.Equal(Success, scene.Status("invincible", 1000));
+        Assert.Equal(Success, scene.Status("invincible", Scene.Timed));
         scene.Until(() => scene.Health.GodMode);
-        Assert.Equal(Retry, scene.Status("invincible", 1000));
+        Assert.Equal(Retry, scene.Status("invincible", Scene.Timed));
         scene.Until(() => !scene.Health.GodMode);
         Kill(scene);
-        Assert.Equal(Failure, scene.Status("invincible", 1000));
+        Assert.Equal(Failure, scene.Status("invincible", Scene.Timed));
     }
 
     [Fact]
     public void InfiniteStamina_HoldsTheFlagForItsTime_RetriedWhileRunning()
     {
         using var scene = new Scene();
-        JObject answer = scene.Send("infinite_stamina", 1000);
+        JObject answer = scene.Send("infinite_stamina", Scene.Timed);
         Assert.Equal(Success, (string)answer["status"]);
-        Assert.Equal(1000, (int)answer["timeRemaining"]);
+        Assert.Equal(Scene.Timed, (int)answer["timeRemaining"]);
         Assert.True(CrowdControlMod.infiniteStamina);
-        Assert.Equal(Retry, scene.Status("infinite_stamina", 1000));
+        Assert.Equal(Retry, scene.Status("infinite_stamina", Scene.Timed));
     }
 
     [Theory]
@@ -117,12 +117,12 @@ public class EffectTests
             "speed" => () => controller.overrideSpeedTimer,
             _ => () => controller.inputDisableTimer,
         };
-        JObject answer = scene.Send(code, 1000);
+        JObject answer = scene.Send(code, Scene.Timed);
         Assert.Equal(Success, (string)answer["status"]);
-        Assert.Equal(1000, (int)answer["timeRemaining"]);
+        Assert.Equal(Scene.Timed, (int)answer["timeRemaining"]);
         Assert.True(timer() > 0f);
         Assert.Equal(code == "speed" ? 2f : 1f, controller.overrideSpeedMultiplier);
-        Assert.Equal(again, scene.Status(code, 1000));
+        Assert.Equal(again, scene.Status(code, Scene.Timed));
         scene.Until(() => !TimedThread.isRunning(type) && timer() == 0f);
     }
 
@@ -130,10 +130,10 @@ public class EffectTests
     public void DisableInput_RefusesTheOtherMovementEffects()
     {
         using var scene = new Scene();
-        Assert.Equal(Success, scene.Status("disable_input", 1000));
+        Assert.Equal(Success, scene.Status("disable_input", Scene.Timed));
         foreach (string code in new[] { "anti_gravity", "disable_crouch", "feather", "speed" })
         {
-            Assert.Equal(Failure, scene.Status(code, 1000));
+            Assert.Equal(Failure, scene.Status(code, Scene.Timed));
         }
         Assert.Equal(0f, scene.Controller.antiGravityTimer + scene.Controller.crouchDisableTimer + scene.Controller.featherTimer + scene.Controller.overrideSpeedTimer);
     }
@@ -146,7 +146,7 @@ public class EffectTests
         Assert.Equal(0f, scene.Controller.EnergyCurrent);
         Assert.Equal(Failure, scene.Status("drain_energy"));
         scene.Controller.EnergyCurrent = 20f;
-        scene.Status("infinite_stamina", 1000);
+        scene.Status("infinite_stamina", Scene.Timed);
         Assert.Equal(Failure, scene.Status("drain_energy"));
         Assert.Equal(20f, scene.Controller.EnergyCurrent);
     }
@@ -160,7 +160,7 @@ public class EffectTests
         Assert.Equal(Success, scene.Status("refill_energy"));
         Assert.Equal(40f, scene.Controller.EnergyCurrent);
         scene.Controller.EnergyCurrent = 5f;
-        scene.Status("infinite_stamina", 1000);
+        scene.Status("infinite_stamina", Scene.Timed);
         Assert.Equal(Retry, scene.Status("refill_energy"));
     }
 

@@ -149,8 +149,8 @@ public class PluginTests
     public void TimedEffects_EndWhenTheirTimeRunsOutButNotWhilePaused()
     {
         using var scene = new Scene();
-        scene.Send("invincible", 1000);
-        Assert.Equal(1000, (int)scene.Send("infinite_stamina", 1000)["timeRemaining"]);
+        scene.Send("invincible", Scene.Timed);
+        Assert.Equal(Scene.Timed, (int)scene.Send("infinite_stamina", Scene.Timed)["timeRemaining"]);
         Assert.True(CrowdControlMod.infiniteHealth && CrowdControlMod.infiniteStamina);
 
         TimedThread stamina;

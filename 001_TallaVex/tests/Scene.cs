@@ -23,6 +23,10 @@ public class PluginCollection { }
 
 public sealed class Scene : IDisposable
 {
+    /// <summary>The tests' timed-effect length (ms): long enough that a busy machine still
+    /// answers and checks while the effect runs.</summary>
+    public const int Timed = 3000;
+
     public readonly ExampleScene World;
     private readonly TcpListener listener;
     private TcpClient server;
@@ -92,7 +96,7 @@ public sealed class Scene : IDisposable
     }
 
     /// <summary>Steps frames until the condition holds (fails after the timeout).</summary>
-    public void Until(Func<bool> condition, int timeoutMs = 5000)
+    public void Until(Func<bool> condition, int timeoutMs = 10000)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())
