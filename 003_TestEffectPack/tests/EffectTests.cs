@@ -18,19 +18,9 @@ public class EffectTests : PackTest
     /// <summary>Buys an instant effect (or a whole timed one) and returns its answer.</summary>
     private EffectResult Buy(string id) => scene.Buy(id).Result;
 
-    /// <summary>Buys a timed effect and runs the given number of frames after it started.</summary>
-    private CCEffectInstance Start(string id, int frames = 150)
-    {
-        CCEffectInstance purchase = scene.Host.Buy(id);
-        while (!purchase.Running && !purchase.Done) scene.Frame();
-        for (int i = 0; i < frames && purchase.Running; i++) scene.Frame();
-        Assert.True(purchase.Running, id + " is not running");
-        return purchase;
-    }
-
     private void Finish(CCEffectInstance purchase)
     {
-        while (!purchase.Done) scene.Frame();
+        RunOut(purchase);
         Assert.Equal(EffectResult.Success, purchase.Result);
     }
 

@@ -18,19 +18,6 @@ public class RuleTests : PackTest
         return scene.Buy(id).Result;
     }
 
-    private CCEffectInstance Start(string id)
-    {
-        CCEffectInstance purchase = scene.Host.Buy(id);
-        while (!purchase.Running && !purchase.Done) scene.Frame();
-        Assert.True(purchase.Running, id + " is not running");
-        return purchase;
-    }
-
-    private void Finish(CCEffectInstance purchase)
-    {
-        while (!purchase.Done) scene.Frame();
-    }
-
     [Fact]
     public void RetriedUntilTheBlockerEnds()
     {
@@ -103,10 +90,10 @@ public class RuleTests : PackTest
         foreach (var (running, blocked) in cases)
         {
             scene.Host.RetryWindow = 5;
-            CCEffectInstance purchase = Start(running);
+            CCEffectInstance purchase = Start(running, 0);
             foreach (string id in blocked)
                 Assert.NotEqual(EffectResult.Success, Answer(id));
-            Finish(purchase);
+            RunOut(purchase);
         }
         Base.ohko = true;
         foreach (string id in new[] { "TakeArmor", "GiveArmor", "HealPlayer", "DamagePlayer", "PlayerOnFire" })
