@@ -174,13 +174,13 @@ public class HypeTrain : MonoBehaviour {
 		m_activeBoxes.Clear();
 		// Kill Locomotive
 		m_locomotive.gameObject.SetActive(false);
-		// Stop movement
+		// Stop movement (at once, so a restart can add its body again)
 		if(null != m_rigidBody) {
-			Destroy(m_rigidBody);
+			DestroyImmediate(m_rigidBody);
 			m_rigidBody = null;
 		}
 		if(null != m_2DRigidBody) {
-			Destroy(m_2DRigidBody);
+			DestroyImmediate(m_2DRigidBody);
 			m_2DRigidBody = null;
 		}
 	}

@@ -121,6 +121,8 @@ public class HypeTrainTests {
 	[Fact]
 	public void StopAndSetters_ControlTheRunningTrain() {
 		HypeTrain train = NewTrain();
+		train.StartHypeTrain(Vector3.zero, new Vector3(40, 0, 0), Names("A", "B"), null, null);
+		// Started again while running, in the same frame.
 		train.StartHypeTrain(Vector3.zero, new Vector3(40, 0, 0), Names("A", "B"), null, new HypeTrainOptions { distance_per_second = 10.0f });
 		train.SetDistancePerSecond(20.0f);
 		Run(1.0f);

@@ -37,6 +37,8 @@ namespace UnityEngine
             EngineLoop.ScheduleDestroy(obj, t);
         }
 
+        public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
+
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
@@ -112,6 +114,8 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component
         {
+            // The engine keeps one physics body, 3D or 2D, on an object: adding another gives null.
+            if ((typeof(T) == typeof(Rigidbody) || typeof(T) == typeof(Rigidbody2D)) && (GetComponent<Rigidbody>() != null || GetComponent<Rigidbody2D>() != null)) return null;
             Component c = AddComponentInternal(typeof(T));
             if (activeInHierarchy) EngineLoop.Awaken(c);
             return (T)c;
