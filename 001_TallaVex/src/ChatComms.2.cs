@@ -244,6 +244,7 @@ namespace TallaVex
                     break;
                 default:
                     PriroTiaMod.mls.LogWarning($"Unknown command: {jsonMessage.cmd}");
+                    responseStatus = "STATUS_FAILURE";
                     break;
             }
 
@@ -260,9 +261,11 @@ namespace TallaVex
             };
 
 
-            string jsonResponse = JsonConvert.SerializeObject(responseMessage2, Formatting.Indented);
+            // Queued after a command's own queued action, so its status is read once that has run.
             PriroTiaMod.ActionQueue.Enqueue(() =>
             {
+                responseMessage2.status = responseStatus;
+                string jsonResponse = JsonConvert.SerializeObject(responseMessage2, Formatting.Indented);
                 TextChat.Instance.SendMessageServerRpc(CompressAndEncode(jsonResponse));
             });
         }

@@ -47,10 +47,10 @@ namespace TallaVex
         public static Dictionary<string, string> PlayerVersions = new Dictionary<string, string>();
 
         /// <summary>
-        /// This queue is not thread-safe. Enqueue from the helpers happens on thread-pool
-        /// continuations while RunEffects dequeues on the main thread.
+        /// Enqueue from the helpers happens on thread-pool continuations and request threads while
+        /// RunEffects dequeues on the main thread, so the queue is a concurrent one.
         /// </summary>
-        public static Queue<Action> ActionQueue = new Queue<Action>();
+        public static ConcurrentQueue<Action> ActionQueue = new ConcurrentQueue<Action>();
 
         [HarmonyPatch(typeof(RunManager), "OnApplicationQuit")]
         public class OnApplicationQuitPatch
@@ -219,9 +219,13 @@ namespace TallaVex
                 string steamID = fieldInfo != null
                     ? fieldInfo.GetValue(player) as string ?? "0"
                     : "0";
-                // Records our own version locally, then announces it to the host so the host can
-                // fill PlayerVersions for its lobby view.
-                PlayerVersions[steamID] = modVersion;
+                // Records our own version locally when the added player is us (another player's
+                // version comes from their own announcement), then announces it to the host so the
+                // host can fill PlayerVersions for its lobby view.
+                if (player.photonView.IsMine)
+                {
+                    PlayerVersions[steamID] = modVersion;
+                }
                 RPCCommands.MessageHandler.SendMessageToHost("CC_CONNECT", 0, PhotonNetwork.LocalPlayer.ActorNumber, 0, new Dictionary<string, object>
                 {
                     { "version", modVersion }
@@ -424,10 +428,9 @@ namespace TallaVex
         {
 
             // Actions enqueued while the loop is draining also run in this same frame, because
-            // Count is checked again on each pass.
-            while (ActionQueue.Count > 0)
+            // the queue is tried again on each pass.
+            while (ActionQueue.TryDequeue(out var action))
             {
-                var action = ActionQueue.Dequeue();
                 // An exception thrown here escapes the prefix and leaves the remaining actions for
                 // the next frame.
                 action.Invoke(); // Run each action on the main thread

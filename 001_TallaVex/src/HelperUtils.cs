@@ -91,7 +91,7 @@ namespace TallaVex
             // therefore gets the task back before the action is enqueued.
             await System.Threading.Tasks.Task.Yield();
 
-            // The queue is a plain Queue drained by RunEffects. The lambda runs on the next
+            // The queue is a concurrent queue drained by RunEffects. The lambda runs on the next
             // PunManager.Update, so the task stays pending until then. It never completes if that
             // Update stops running.
             CrowdControlMod.ActionQueue.Enqueue(() =>

@@ -45,7 +45,8 @@ namespace TallaVex
         {
             lock (networkLock)
             {
-                if (_isNetworkReady.HasValue)
+                // A cached answer holds only while still in the room.
+                if (_isNetworkReady.HasValue && PhotonNetwork.InRoom)
                     return _isNetworkReady.Value;
 
                 bool viewValid = IsViewValid();
@@ -357,13 +358,13 @@ namespace TallaVex
 				public static async System.Threading.Tasks.Task ModVersionCheck(NetworkMessage message)
 				{
 
-				 	string version = Convert.ToString(message.payload["version"]);
+				 	string version = Convert.ToString(message.payload.GetValueOrDefault("version"));
 
 					PlayerAvatar targetPlayer = await HelperUtils.FindPlayerAvatarByNumber(message.senderID, true, false);
 
 					// Try to get steamID value
 					FieldInfo steamIDField = typeof(PlayerAvatar).GetField("steamID", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-					string steamID = steamIDField != null ? steamIDField.GetValue(targetPlayer) as string ?? "0" : "0";
+					string steamID = steamIDField != null && targetPlayer != null ? steamIDField.GetValue(targetPlayer) as string ?? "0" : "0";
 					
 					PlayerVersions[steamID] = version;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using HarmonyLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -89,10 +90,13 @@ public class PluginTests
         Assert.Equal(CrowdControlMod.modVersion, CrowdControlMod.PlayerVersions["steam-1"]);
         Assert.StartsWith("Player <color=#331100>[HOST]</color>\n<color=#00FF00>", listed(scene.World.LocalAvatar));
         Assert.Contains(" v" + CrowdControlMod.modVersion, listed(scene.World.LocalAvatar));
+        // The guest was added to the lobby too, but has announced no plug-in.
+        Assert.False(CrowdControlMod.PlayerVersions.ContainsKey("steam-2"));
+        Assert.Contains(" Not Found</color>", listed(scene.World.OtherAvatar));
 
         // The other player's plug-in announces an older version: the host records it, shown red.
         ConnectFrom(scene.World.OtherAvatar, "1.0.5.0");
-        scene.Until(() => CrowdControlMod.PlayerVersions["steam-2"] == "1.0.5.0");
+        scene.Until(() => CrowdControlMod.PlayerVersions.GetValueOrDefault("steam-2") == "1.0.5.0");
         scene.RunFor(60);
         Assert.StartsWith("Guest\n<size=50%><color=#FF0000>", listed(scene.World.OtherAvatar));
         Assert.Contains(" v1.0.5.0</color>", listed(scene.World.OtherAvatar));
@@ -114,6 +118,24 @@ public class PluginTests
     {
         var message = new NetworkMessage("CC_CONNECT", 0, avatar.photonView.Owner.ActorNumber, 0, new Dictionary<string, object> { { "version", version } });
         RPCCommands.MessageHandler.networkView.RPC("OnNetworkMessageRPC", RpcTarget.All, JsonConvert.SerializeObject(message));
+    }
+
+    [Fact]
+    public void ActionQueue_RunsEveryActionEnqueuedFromOtherThreads()
+    {
+        using var scene = new Scene();
+        int ran = 0;
+        Thread[] threads = Enumerable.Range(0, 4).Select(_ => new Thread(() =>
+        {
+            for (int i = 0; i < 50000; i++)
+            {
+                CrowdControlMod.ActionQueue.Enqueue(() => Interlocked.Increment(ref ran));
+            }
+        })).ToArray();
+        Array.ForEach(threads, t => t.Start());
+        scene.Until(() => threads.All(t => !t.IsAlive));
+        scene.RunFor(60);
+        Assert.Equal(200000, ran);
     }
 
     [Fact]

@@ -15,6 +15,15 @@ namespace UnityEngine
         private static readonly List<KeyValuePair<Object, float>> pendingDestroys = new List<KeyValuePair<Object, float>>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         private static readonly HashSet<(Component, Component)> touching = new HashSet<(Component, Component)>();
+        private static System.Threading.Thread mainThread;
+
+        /// <summary>Engine calls that the engine allows only on the main thread (the one stepping the
+        /// frames) throw elsewhere, as the engine's do.</summary>
+        internal static void CheckMainThread(string member)
+        {
+            if (mainThread != null && mainThread != System.Threading.Thread.CurrentThread)
+                throw new InvalidOperationException(member + " can only be called from the main thread.");
+        }
 
         internal static void Register(GameObject go) { lock (scene) scene.Add(go); }
 
@@ -30,6 +39,7 @@ namespace UnityEngine
 
         public static void Step(float dt = 0.02f)
         {
+            mainThread = System.Threading.Thread.CurrentThread;
             Time.deltaTime = dt;
             Time.time += dt;
             Time.frameCount++;
@@ -71,6 +81,7 @@ namespace UnityEngine
             }
             lock (pendingDestroys) pendingDestroys.Clear();
             touching.Clear();
+            mainThread = null;
             Time.time = 0;
             Time.frameCount = 0;
         }

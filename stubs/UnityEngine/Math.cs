@@ -236,7 +236,8 @@ namespace UnityEngine
             Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
     }
 
-    /// <summary>The engine's shared random source; InitState seeds it (stand-in and engine API alike).</summary>
+    /// <summary>The engine's shared random source; InitState seeds it (stand-in and engine API alike).
+    /// Range is for the main thread only.</summary>
     public static class Random
     {
         private static System.Random rng = new System.Random();
@@ -244,8 +245,8 @@ namespace UnityEngine
         public static void InitState(int seed) { lock (sync) rng = new System.Random(seed); }
         public static float value { get { lock (sync) return (float)rng.NextDouble(); } }
         /// <summary>Integer range: max exclusive (min when max is not above it).</summary>
-        public static int Range(int min, int max) { lock (sync) return max <= min ? min : rng.Next(min, max); }
+        public static int Range(int min, int max) { EngineLoop.CheckMainThread("Random.Range"); lock (sync) return max <= min ? min : rng.Next(min, max); }
         /// <summary>Float range: both ends inclusive.</summary>
-        public static float Range(float min, float max) { lock (sync) return min + (float)rng.NextDouble() * (max - min); }
+        public static float Range(float min, float max) { EngineLoop.CheckMainThread("Random.Range"); lock (sync) return min + (float)rng.NextDouble() * (max - min); }
     }
 }

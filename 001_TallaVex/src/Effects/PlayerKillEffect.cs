@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 using Photon.Pun;
 
@@ -55,25 +56,50 @@ namespace TallaVex.Effects
                     return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE);
                 }
 
-                if (!health.isActiveAndEnabled)
+                // The rest touches game objects, so it runs on the main thread through the action
+                // queue. A null result refuses the kill before it is tried.
+                var tcs = new TaskCompletionSource<bool?>(TaskCreationOptions.RunContinuationsAsynchronously);
+                CrowdControlMod.ActionQueue.Enqueue(() =>
+                {
+                    try
+                    {
+                        if (!health.isActiveAndEnabled)
+                        {
+                            tcs.TrySetResult(null);
+                            return;
+                        }
+
+                        var photonView = health.GetComponent<PhotonView>();
+                        if (photonView == null)
+                        {
+                            tcs.TrySetResult(null);
+                            return;
+                        }
+
+                        // Trigger self destruction through the ChatManager
+                        if (ChatManager.instance != null)
+                        {
+                            // Success depends only on this call being reached; if ChatManager is absent
+                            // the result is failure and no timer starts.
+                            ChatManager.instance.PossessSelfDestruction();
+                            success = true;
+                        }
+                        tcs.TrySetResult(success);
+                    }
+                    catch (Exception ex)
+                    {
+                        CrowdControlMod.mls.LogError("Error executing KillPlayer: " + ex.Message);
+                        tcs.TrySetResult(false);
+                    }
+                });
+
+                bool? killed = tcs.Task.Result;
+                if (killed == null)
                 {
                     return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE);
                 }
 
-                var photonView = health.GetComponent<PhotonView>();
-                if (photonView == null)
-                {
-                    return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE);
-                }
-
-                // Trigger self destruction through the ChatManager
-                if (ChatManager.instance != null)
-                {
-                    // Success depends only on this call being reached; if ChatManager is absent
-                    // the result is failure, yet the timer below still starts.
-                    ChatManager.instance.PossessSelfDestruction();
-                    success = true;
-                }
+                success = killed.Value;
             }
             catch (Exception ex)
             {
@@ -81,8 +107,11 @@ namespace TallaVex.Effects
                 success = false;
             }
             
-            // Start Timer
-            new Thread(new TimedThread(request.GetReqID(), TimedType.KILL, 4000).Run).Start();
+            // Start Timer, only for a kill that happened
+            if (success)
+            {
+                new Thread(new TimedThread(request.GetReqID(), TimedType.KILL, 4000).Run).Start();
+            }
 
             return new TimedResponse(request.GetReqID(), 4000, success ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE, "");
         }

@@ -44,8 +44,8 @@ namespace TallaVex.Effects
                 }
             });
             bool success = tcs.Task.Result;
-            // The full-energy message is attached to every outcome, including success.
-            return new CrowdResponse(request.GetReqID(), success ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE, "Cannot refill energy when it is full.");
+            // The full-energy message is attached to a refusal only.
+            return new CrowdResponse(request.GetReqID(), success ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE, success ? "" : "Cannot refill energy when it is full.");
         }
     }
 }

@@ -5,6 +5,7 @@ using MyBox;
 using Newtonsoft.Json;
 using UnityEngine;
 using System.Linq;
+using System.Threading.Tasks;
 using Random = UnityEngine.Random;
 using Photon.Pun;
 
@@ -54,49 +55,73 @@ namespace TallaVex.Effects
                     return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "");
                 }
 
-                // An inactive health component is taken to mean the player cannot emote, so the
-                // request fails.
-                if (!player.isActiveAndEnabled)
+                // The rest touches game objects, so it runs on the main thread through the action
+                // queue. A null result refuses the praise before it starts, so no timer runs.
+                var tcs = new TaskCompletionSource<bool?>(TaskCreationOptions.RunContinuationsAsynchronously);
+                CrowdControlMod.ActionQueue.Enqueue(() =>
+                {
+                    try
+                    {
+                        // An inactive health component is taken to mean the player cannot emote, so the
+                        // request fails.
+                        if (!player.isActiveAndEnabled)
+                        {
+                            tcs.TrySetResult(null);
+                            return;
+                        }
+
+                        var playerView = player.GetComponent<PhotonView>();
+
+                        if (playerView == null)
+                        {
+                            tcs.TrySetResult(null);
+                            return;
+                        }
+
+                        // Define a list of random messages
+                        List<string> messages = new List<string>
+                        {
+                            "I LOVE CROWD CONTROL!",
+                            "CROWD CONTROL IS THE BEST!",
+                            "THANK YOU CROWD CONTROL!",
+                            "CROWD CONTROL MAKES THIS GAME SO MUCH BETTER!",
+                            "I CAN'T PLAY WITHOUT CROWD CONTROL!",
+                            "CROWD CONTROL IS AMAZING!"
+                        };
+
+                        // Select a random message from the list
+                        string randomMessage = messages[UnityEngine.Random.Range(0, messages.Count)];
+
+                        if (ChatManager.instance != null)
+                        {
+                            // The emote is wrapped in the chat manager's possess schedule start and end
+                            // calls.
+                            ChatManager.instance.PossessChatScheduleStart(2);
+                            ChatManager.instance.PossessChat(ChatManager.PossessChatID.Emote, randomMessage, 1f, Color.magenta, 0f, false);
+                            ChatManager.instance.PossessChatScheduleEnd();
+                        }
+
+                        // The first call applies the eye override locally, and the RPC call sends the same
+                        // state to other clients.
+                        player?.EyeMaterialOverride(PlayerHealth.EyeOverrideState.Happy, 0.25f);
+                        player?.EyeMaterialOverrideRPC(PlayerHealth.EyeOverrideState.Happy);
+
+                        tcs.TrySetResult(true);
+                    }
+                    catch (Exception ex)
+                    {
+                        CrowdControlMod.mls.LogError($"Error executing PraiseCrowdControlEffect: {ex.Message}");
+                        tcs.TrySetResult(false);
+                    }
+                });
+
+                bool? praised = tcs.Task.Result;
+                if (praised == null)
                 {
                     return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "");
                 }
 
-                var playerView = player.GetComponent<PhotonView>();
-
-                if (playerView == null)
-                {
-                    return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "");
-                }
-
-                // Define a list of random messages
-                List<string> messages = new List<string>
-                {
-                    "I LOVE CROWD CONTROL!",
-                    "CROWD CONTROL IS THE BEST!",
-                    "THANK YOU CROWD CONTROL!",
-                    "CROWD CONTROL MAKES THIS GAME SO MUCH BETTER!",
-                    "I CAN'T PLAY WITHOUT CROWD CONTROL!",
-                    "CROWD CONTROL IS AMAZING!"
-                };
-
-                // Select a random message from the list
-                string randomMessage = messages[UnityEngine.Random.Range(0, messages.Count)];
-
-                if (ChatManager.instance != null)
-                {
-                    // The emote is wrapped in the chat manager's possess schedule start and end
-                    // calls.
-                    ChatManager.instance.PossessChatScheduleStart(2);
-                    ChatManager.instance.PossessChat(ChatManager.PossessChatID.Emote, randomMessage, 1f, Color.magenta, 0f, false);
-                    ChatManager.instance.PossessChatScheduleEnd();
-                }
-
-                // The first call applies the eye override locally, and the RPC call sends the same
-                // state to other clients.
-                player?.EyeMaterialOverride(PlayerHealth.EyeOverrideState.Happy, 0.25f);
-                player?.EyeMaterialOverrideRPC(PlayerHealth.EyeOverrideState.Happy);
-
-                EyeState = true;
+                EyeState = praised.Value;
             }
             catch (Exception ex)
             {

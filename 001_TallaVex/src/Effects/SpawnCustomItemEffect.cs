@@ -53,10 +53,9 @@ namespace TallaVex.Effects
                 {
                     try 
                     {
-                        // SpawnItem only queues another action and returns, so success here means
-                        // "queued", not "spawned".
-                        SpawnItem(item, avatar.transform.position, avatar.transform.forward, avatar.transform.rotation);
-                        completionSource.TrySetResult(true);
+                        // SpawnItem spawns at once on this main-thread action and tells whether the
+                        // item appeared.
+                        completionSource.TrySetResult(SpawnItem(item, avatar.transform.position, avatar.transform.forward, avatar.transform.rotation));
                     }
                     catch (Exception e)
                     {
@@ -109,7 +108,8 @@ namespace TallaVex.Effects
             {
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Cannot Spawn Items when player is dead!");
             }
-            var photonView = avatar.GetComponent<PhotonView>();
+            // The avatar's own view field: this runs on the request thread, where GetComponent can't.
+            var photonView = avatar.photonView;
             if (photonView == null)
             {
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Cannot Spawn Items when player is dead!");;
@@ -155,12 +155,12 @@ namespace TallaVex.Effects
                     // so the request can be attempted again.
                     status = CrowdResponse.Status.STATUS_RETRY;
                 }
-                // Removed on both the reply and the timeout paths; an exception before this line
-                // leaves the responder registered.
+                // Removed on the reply, the timeout and the exception paths.
                 RPCCommands.MessageHandler.RemoveResponder(request.GetReqID());
             }
             catch (Exception)
             {
+                RPCCommands.MessageHandler.RemoveResponder(request.GetReqID());
                 status = CrowdResponse.Status.STATUS_FAILURE;
                 message = "Failed to spawn item";
             }
@@ -184,48 +184,45 @@ namespace TallaVex.Effects
         }
 
         /// <summary>
-        /// The work runs later on the action queue, so the returned value is read before the lambda
-        /// runs and is false at that point.
+        /// Runs on the main thread, in Trigger's queued action, and returns whether the item was
+        /// spawned.
         /// </summary>
         public static bool SpawnItem(string item, Vector3 playerPosition, Vector3 playerForward, Quaternion rotation)
         {
             bool success = false;
-            CrowdControlMod.ActionQueue.Enqueue(() =>
+            try
             {
-                try
+                float distance = 1f;
+                // If something is within 1.5 units ahead, the item is placed 1 unit behind the
+                // player instead of 1 unit in front.
+                if (Physics.Raycast(playerPosition, playerForward, out RaycastHit hit, distance + 0.5f))
                 {
-                    float distance = 1f;
-                    // If something is within 1.5 units ahead, the item is placed 1 unit behind the
-                    // player instead of 1 unit in front.
-                    if (Physics.Raycast(playerPosition, playerForward, out RaycastHit hit, distance + 0.5f))
-                    {
-                        distance = -1f;
-                    }
-                    Vector3 spawnPosition = playerPosition + playerForward * distance;
-
-                    // Add raycast check to ground the item
-                    if (Physics.Raycast(spawnPosition + Vector3.up * 2f, Vector3.down, out RaycastHit hitInfo, 10f))
-                    {
-                        // Re-grounds from 2 units above the chosen point, searching 10 units down;
-                        // with no hit the unadjusted position is kept.
-                        spawnPosition = hitInfo.point + (Vector3.up * 0.1f); // Small offset above ground
-                    }
-
-                    // Create a proper identity rotation
-                    Quaternion validRotation = Quaternion.identity;
-
-                    // Only "Bread" selects BreadGroup; any other name, including unknown ones,
-                    // spawns MilkGroup.
-                    GameObject spawnedObject = item == "Bread"
-                        ? PhotonNetwork.InstantiateRoomObject($"BreadGroup", spawnPosition, validRotation)
-                        : PhotonNetwork.InstantiateRoomObject($"MilkGroup", spawnPosition, validRotation);
-                    success = spawnedObject != null;
+                    distance = -1f;
                 }
-                catch (Exception e)
+                Vector3 spawnPosition = playerPosition + playerForward * distance;
+
+                // Add raycast check to ground the item
+                if (Physics.Raycast(spawnPosition + Vector3.up * 2f, Vector3.down, out RaycastHit hitInfo, 10f))
                 {
-                    CrowdControlMod.mls.LogInfo($"Failed to spawn item: {e}");
+                    // Re-grounds from 2 units above the chosen point, searching 10 units down;
+                    // with no hit the unadjusted position is kept.
+                    spawnPosition = hitInfo.point + (Vector3.up * 0.1f); // Small offset above ground
                 }
-            });
+
+                // Create a proper identity rotation
+                Quaternion validRotation = Quaternion.identity;
+
+                // Only "Bread" selects BreadGroup; any other name, including unknown ones,
+                // spawns MilkGroup.
+                GameObject spawnedObject = item == "Bread"
+                    ? PhotonNetwork.InstantiateRoomObject($"BreadGroup", spawnPosition, validRotation)
+                    : PhotonNetwork.InstantiateRoomObject($"MilkGroup", spawnPosition, validRotation);
+                success = spawnedObject != null;
+            }
+            catch (Exception e)
+            {
+                CrowdControlMod.mls.LogInfo($"Failed to spawn item: {e}");
+            }
 
             return success;
         }

@@ -82,6 +82,7 @@ namespace TallaVex.Effects
                     catch (Exception e)
                     {
                         CrowdControlMod.mls.LogError("Error updating extraction goal: " + e.Message);
+                        MessageHandler.SendResponse(message.id, message.senderID, CrowdResponse.Status.STATUS_FAILURE);
                         tcs.TrySetResult(false);
                     }
                 });
@@ -89,14 +90,17 @@ namespace TallaVex.Effects
             catch (Exception e)
             {
                 CrowdControlMod.mls.LogError("Unexpected error in extraction goal trigger: " + e.Message);
+                MessageHandler.SendResponse(message.id, message.senderID, CrowdResponse.Status.STATUS_FAILURE);
                 tcs.TrySetResult(false);
             }
 
-            // On the failure paths inside the queue, a failure response has already been sent with
-            // its message, so this sends a second response for the same id.
+            // Each failure path has already sent its failure response, so only a success is sent
+            // here: one response for each id.
             bool success = await tcs.Task;
-            MessageHandler.SendResponse(message.id, message.senderID,
-                success ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE);
+            if (success)
+            {
+                MessageHandler.SendResponse(message.id, message.senderID, CrowdResponse.Status.STATUS_SUCCESS);
+            }
         }
         /// <summary>
         /// Sends the request to the host and blocks this thread until a status arrives or the
