@@ -78,7 +78,7 @@ public class HypeTrain : MonoBehaviour {
 		m_direction = startToStopVector.normalized;
 
 		// A missing option falls back to the enum default value.
-		CollisionType collisionType = options != null && options.collision_type != null ? (CollisionType)options.collision_type : default;
+		CollisionType collisionType = options?.collision_type ?? default;
 		if(collisionType == CollisionType._3D) {
 			m_rigidBody = gameObject.AddComponent<Rigidbody>();
 			m_rigidBody.isKinematic = true;
@@ -103,8 +103,8 @@ public class HypeTrain : MonoBehaviour {
 		m_nextBoxOffset = -m_locomotive.CalculateCarLength();
 
 		// Activate anything needed
-		m_distancePerSecond = options != null && options.distance_per_second != null ? (float)options.distance_per_second : m_distancePerSecond;
-		m_keepAliveOnFinish = options != null && options.keep_alive_on_finish != null ? (bool)options.keep_alive_on_finish : m_keepAliveOnFinish;
+		m_distancePerSecond = options?.distance_per_second ?? m_distancePerSecond;
+		m_keepAliveOnFinish = options?.keep_alive_on_finish ?? m_keepAliveOnFinish;
 		if (options != null && options.train_layer != null) {
 			SetLayerRecursive(gameObject, (int)options.train_layer);
 			SetLayerRecursive(m_boxPrototype.gameObject, (int)options.train_layer);
@@ -206,8 +206,7 @@ public class HypeTrain : MonoBehaviour {
 			// bit_amount.
 			m_activeBoxes.Remove((HypeTrainBox)car);
 			if (car.GetType() == typeof(HypeTrainBitBox)) {
-				HypeTrainBitBox bitBox = (HypeTrainBitBox)car;
-				m_availableBitBoxes.Enqueue(bitBox);
+				m_availableBitBoxes.Enqueue((HypeTrainBitBox)car);
 			} else {
 				m_availableBoxes.Enqueue((HypeTrainBox)car);
 			}
@@ -238,14 +237,13 @@ public class HypeTrain : MonoBehaviour {
 			++m_nextBoxIndexToSpawn;
 			m_nextBoxOffset -= boxLength;
 		}
-		// Despite its name this flag is true while any car is still active; finishing happens only
-		// when all are inactive.
-		bool trainFinished = false;
-		trainFinished |= m_locomotive.gameObject.activeSelf;
+		// Finishing happens only when all cars are inactive.
+		bool anyCarActive = false;
+		anyCarActive |= m_locomotive.gameObject.activeSelf;
 		foreach (HypeTrainBox activeBox in m_activeBoxes) {
-			trainFinished |= activeBox.gameObject.activeSelf;
+			anyCarActive |= activeBox.gameObject.activeSelf;
 		}
-		if (!trainFinished) {
+		if (!anyCarActive) {
 			OnFinishedEvent.Invoke();
 			// Stop runs after the event, so listeners still see the train intact, and any listener
 			// that destroys it races with this Destroy.

@@ -42,7 +42,7 @@ public class HypeTrainBitBox : HypeTrainBox {
 		if (m_bitPrototypes != null) {
 			// The cap counts spawned objects, not value, so a large amount with a small cap yields
 			// fewer bits than the amount.
-			int cap = m_maxBitsToSpawn != null ? (int)m_maxBitsToSpawn : amount;
+			int cap = m_maxBitsToSpawn ?? amount;
 			int breaks = m_maxBitBreaks;
 			while (amount > 0 && cap > 0) {
 				// Choose how much is going towards the next wave of bits

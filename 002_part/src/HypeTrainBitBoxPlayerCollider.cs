@@ -22,11 +22,7 @@ public class HypeTrainBitBoxPlayerCollider : MonoBehaviour {
 	public void Init(HypeTrainBitBox owner, Transform playerRoot, float? playerColliderRadius = null) {
 		m_owner = owner;
 		m_playerRoot = playerRoot;
-		float radius = m_defaultRadius;
-		if(playerColliderRadius != null) {
-			radius = (float)playerColliderRadius;
-		}
-		m_setRadius = radius;
+		m_setRadius = playerColliderRadius ?? m_defaultRadius;
 		if(null != m_collider) {
 			m_collider.radius = m_setRadius;
 		} else if(null != m_collider2D) {

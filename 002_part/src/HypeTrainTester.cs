@@ -22,13 +22,13 @@ public class HypeTrainTester : MonoBehaviour {
 		for(int i = 0; i < m_names.Length; i++) {
 			// Odd indices get an animated trim colour; every fourth index (including 0) carries
 			// bits, so indices 0, 4, 8 ride in bit boxes.
-			bool goodBox = 0 != (i & 1);
-			bool timeShift = i % 4 == 0;
+			bool animatedColor = 0 != (i & 1);
+			bool carriesBits = i % 4 == 0;
 			boxData[i] = new HypeTrainBoxData() {
 				name = m_names[i],
 				box_color = Color.HSVToRGB(Random.value, 1.0f, 1.0f),
-				box_color_rate =  goodBox ? Random.Range(0, 2) == 0 ? -0.2f : 1.0f : 0.0f,
-				bit_amount = timeShift ? Random.Range(1, 1000000) : 0,
+				box_color_rate =  animatedColor ? Random.Range(0, 2) == 0 ? -0.2f : 1.0f : 0.0f,
+				bit_amount = carriesBits ? Random.Range(1, 1000000) : 0,
 				name_color = Color.HSVToRGB(Random.value, 1.0f, 1.0f)
 			};
 		}
