@@ -367,30 +367,30 @@ namespace TallaVex
             // other from being added.
             if (assetBundleFood != null)
             {
-                string prefabPath = "assets/carton of milk 4k pbr/prefab/breadgroup.prefab";
-                string prefabPath2 = "assets/carton of milk 4k pbr/prefab/milkgroup.prefab";
+                string breadPrefabPath = "assets/carton of milk 4k pbr/prefab/breadgroup.prefab";
+                string milkPrefabPath = "assets/carton of milk 4k pbr/prefab/milkgroup.prefab";
 
-                GameObject breadBundle = assetBundleFood.LoadAsset<GameObject>(prefabPath);
+                GameObject breadPrefab = assetBundleFood.LoadAsset<GameObject>(breadPrefabPath);
 
-                if (breadBundle == null)
+                if (breadPrefab == null)
                 {
-                    mls.LogError(String.Format("Failed to load '{0}' from asset bundle {1}", prefabPath, assetBundleFood));
+                    mls.LogError(String.Format("Failed to load '{0}' from asset bundle {1}", breadPrefabPath, assetBundleFood));
                 }
 
-                GameObject milkBundle = assetBundleFood.LoadAsset<GameObject>(prefabPath2);
+                GameObject milkPrefab = assetBundleFood.LoadAsset<GameObject>(milkPrefabPath);
 
-                if (milkBundle == null)
+                if (milkPrefab == null)
                 {
-                    mls.LogError(String.Format("Failed to load '{0}' from asset bundle {1}", prefabPath2, assetBundleFood));
+                    mls.LogError(String.Format("Failed to load '{0}' from asset bundle {1}", milkPrefabPath, assetBundleFood));
                 }
 
-                if (breadBundle != null)
+                if (breadPrefab != null)
                 {
-                    Valuables.RegisterValuable(breadBundle);
+                    Valuables.RegisterValuable(breadPrefab);
                 }
-                if (milkBundle != null)
+                if (milkPrefab != null)
                 {
-                    Valuables.RegisterValuable(milkBundle);
+                    Valuables.RegisterValuable(milkPrefab);
                 }
 
             }
@@ -405,7 +405,7 @@ namespace TallaVex
             }
             catch (Exception e)
             {
-                mls.LogInfo(("CC Init Error: " + e.ToString()));
+                mls.LogInfo("CC Init Error: " + e.ToString());
             }
             mls.LogInfo("Crowd Control Initialized");
 

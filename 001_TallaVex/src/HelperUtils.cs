@@ -89,7 +89,7 @@ namespace TallaVex
 
             // Yielding first makes the rest of the method run as a continuation. The caller
             // therefore gets the task back before the action is enqueued.
-            await System.Threading.Tasks.Task.Yield();
+            await Task.Yield();
 
             // The queue is a concurrent queue drained by RunEffects. The lambda runs on the next
             // PunManager.Update, so the task stays pending until then. It never completes if that
@@ -144,7 +144,7 @@ namespace TallaVex
             TaskCompletionSource<PlayerAvatar> tcs =
                 new TaskCompletionSource<PlayerAvatar>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            await System.Threading.Tasks.Task.Yield();
+            await Task.Yield();
 
             CrowdControlMod.ActionQueue.Enqueue(() =>
             {
@@ -191,8 +191,7 @@ namespace TallaVex
                     if (random && matchingPlayers.Count > 0)
                     {
                         int randomIndex = UnityEngine.Random.Range(0, matchingPlayers.Count);
-                        PlayerAvatar result = matchingPlayers[randomIndex];
-                        tcs.TrySetResult(result);
+                        tcs.TrySetResult(matchingPlayers[randomIndex]);
                     }
                     else
                     {
@@ -220,7 +219,7 @@ namespace TallaVex
             TaskCompletionSource<PlayerAvatar> tcs =
                 new TaskCompletionSource<PlayerAvatar>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            await System.Threading.Tasks.Task.Yield();
+            await Task.Yield();
 
             CrowdControlMod.ActionQueue.Enqueue(() =>
             {

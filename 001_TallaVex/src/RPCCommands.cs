@@ -283,14 +283,14 @@ namespace TallaVex
 						}
 
 						// Handle response messages first
-						if (message?.type == "response")
+						if (message.type == "response")
 						{
 							ProcessMessage(jsonMessage);
 							
 							return;
 						}	
 					
-						else if (message?.type == "CC_CONNECT") 
+						else if (message.type == "CC_CONNECT") 
 						{
 							ModVersionCheck(message);
 							return;
@@ -370,7 +370,7 @@ namespace TallaVex
 
 					if (PhotonNetwork.IsMasterClient)
 						{
-							SendResponse(0, message.senderID, status: CrowdResponse.Status.STATUS_SUCCESS, payload: new Dictionary<string, object> { {"version", "1.0.6.0"} });
+							SendResponse(0, message.senderID, status: CrowdResponse.Status.STATUS_SUCCESS, payload: new Dictionary<string, object> { {"version", modVersion} });
 						}
 				}
 
@@ -388,7 +388,7 @@ namespace TallaVex
 					var responsePayload = new Dictionary<string, object>
 						{
 							{ "status", status.ToString() },
-							{ "message", message.ToString() },
+							{ "message", message },
 							{ "cmd", "response" }
 						};
 
@@ -555,7 +555,7 @@ namespace TallaVex
 						return;
 					}
 
-					if (message.id == 0 && message.version == "1.0.6.0") {
+					if (message.id == 0 && message.version == modVersion) {
 						modActivated = true;
 					}
 					

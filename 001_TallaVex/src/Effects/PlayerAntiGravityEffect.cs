@@ -23,10 +23,10 @@ namespace TallaVex.Effects
                 dur = request.duration / 1000;
 
             if (TimedThread.isRunning(TimedType.ANTI_GRAVITY))
-                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, $"Anti-Gravity is already active.");
+                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Anti-Gravity is already active.");
             // Refused while input is disabled, so the two effects never overlap.
             if (TimedThread.isRunning(TimedType.DISABLE_INPUT))
-                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, $"Cannot enable Anti-Gravity while Disable Input is active.");
+                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Cannot enable Anti-Gravity while Disable Input is active.");
 
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 

@@ -23,10 +23,10 @@ namespace TallaVex.Effects
                 dur = request.duration / 1000;
 
             if (TimedThread.isRunning(TimedType.DISABLE_CROUCH))
-                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, $"Disable Crouch is already enabled.");
+                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Disable Crouch is already enabled.");
             // Refused while input is disabled, so that two input restrictions do not stack.
             if (TimedThread.isRunning(TimedType.DISABLE_INPUT))
-                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, $"Cannot disable Crouch when Disable Input is active.");
+                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Cannot disable Crouch when Disable Input is active.");
 
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 

@@ -21,7 +21,7 @@ namespace TallaVex.Effects
                 dur = request.duration / 1000;
 
             if (TimedThread.isRunning(TimedType.FEATHER))
-                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_RETRY, $"Low Gravity is already active.");
+                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_RETRY, "Low Gravity is already active.");
 
             if (TimedThread.isRunning(TimedType.DISABLE_INPUT))
                 return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Cannot activate Low Gravity while Disabled Input is active.");

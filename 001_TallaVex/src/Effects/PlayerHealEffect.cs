@@ -136,10 +136,9 @@ namespace TallaVex.Effects
                 });
 
                 // Wait for response with timeout
-                var timeout = CrowdDelegates.SERVER_TIMEOUT;
                 // A timeout yields RETRY so that the request can be tried again, and the responder
                 // is removed so a late reply is dropped.
-                if (!completionSource.Task.Wait(timeout))
+                if (!completionSource.Task.Wait(CrowdDelegates.SERVER_TIMEOUT))
                 {
                     MessageHandler.RemoveResponder(request.id);
                     return CreateResponse(CrowdResponse.Status.STATUS_RETRY);

@@ -143,9 +143,8 @@ namespace TallaVex.Effects
                 });
 
                 // Wait for response with timeout
-                var timeout = CrowdDelegates.SERVER_TIMEOUT;
                 // On timeout the responder is dropped and RETRY is returned.
-                if (!completionSource.Task.Wait(timeout))
+                if (!completionSource.Task.Wait(CrowdDelegates.SERVER_TIMEOUT))
                 {
                     MessageHandler.RemoveResponder(request.id);
                     return CreateResponse(CrowdResponse.Status.STATUS_RETRY);

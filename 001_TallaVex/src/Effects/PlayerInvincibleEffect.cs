@@ -15,11 +15,11 @@ namespace TallaVex.Effects
         {
             // Refused while the KILL timer runs, since the player is treated as dead.
             if (TimedThread.isRunning(TimedType.KILL))
-                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, $"Cannot make player invincible when they are dead.");
+                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Cannot make player invincible when they are dead.");
 
             int localActorID = PhotonNetwork.LocalPlayer?.ActorNumber ?? -1;
             if (localActorID == -1)
-                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, $"Cannot make player invincible when they are dead.");
+                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Cannot make player invincible when they are dead.");
 
             if (TimedThread.isRunning(TimedType.INVINCIBLE))
                 return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_RETRY);
@@ -36,7 +36,7 @@ namespace TallaVex.Effects
                     var avatar = await HelperUtils.FindPlayerAvatarByNumber(localActorID);
                     if (avatar == null)
                     {
-                        responseMessage = $"Cannot make player invincible when they are dead.";
+                        responseMessage = "Cannot make player invincible when they are dead.";
                         tcs.TrySetResult(false);
                         return;
                     }

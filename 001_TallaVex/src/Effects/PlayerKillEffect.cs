@@ -33,7 +33,7 @@ namespace TallaVex.Effects
             // An active KILL timer means a kill just happened, so a second one is refused.
             if (TimedThread.isRunning(TimedType.KILL))
             {
-                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Cannot Kill Player when they are already dead.");;
+                return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Cannot Kill Player when they are already dead.");
             }
             
             if (TimedThread.isRunning(TimedType.INVINCIBLE))

@@ -73,8 +73,7 @@ namespace TallaVex.Effects
             var handler = new TimedThread(request.GetReqID(), TimedType.SPEED, dur * 1000, null);
             // The timer is started only after the boost succeeds, and its length matches the
             // duration sent back in the TimedResponse.
-            var eThread = new System.Threading.Thread(new System.Threading.ThreadStart(handler.Run));
-            eThread.Start();
+            new System.Threading.Thread(handler.Run).Start();
 
             return new TimedResponse(request.GetReqID(), dur * 1000, CrowdResponse.Status.STATUS_SUCCESS, "");
         }

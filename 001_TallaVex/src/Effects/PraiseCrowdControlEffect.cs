@@ -36,7 +36,7 @@ namespace TallaVex.Effects
 
             var random = request.code.ToLowerInvariant().Contains("random_");
 
-            bool EyeState = false;
+            bool success = false;
             // A missing LocalPlayer maps to -1, for example when not connected, and is treated as
             // failure.
             var actorNumber = PhotonNetwork.LocalPlayer?.ActorNumber ?? -1;
@@ -121,7 +121,7 @@ namespace TallaVex.Effects
                     return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "");
                 }
 
-                EyeState = praised.Value;
+                success = praised.Value;
             }
             catch (Exception ex)
             {
@@ -129,15 +129,14 @@ namespace TallaVex.Effects
 
                 // On an exception the timer below still starts, so PRAISE blocks repeat requests
                 // for 3 seconds even though the result is failure.
-                EyeState = false;
+                success = false;
             }
 
             // Start an effect (timed) thread.
             var handler = new TimedThread(request.GetReqID(), TimedType.PRAISE, 3000, null);
-            var eThread = new System.Threading.Thread(new System.Threading.ThreadStart(handler.Run));
-            eThread.Start();
+            new System.Threading.Thread(handler.Run).Start();
 
-            return new TimedResponse(request.GetReqID(), 3000, EyeState ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE, "");
+            return new TimedResponse(request.GetReqID(), 3000, success ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE, "");
         }
     } // class
 } // namespace

@@ -112,7 +112,7 @@ namespace TallaVex.Effects
             var photonView = avatar.photonView;
             if (photonView == null)
             {
-                return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Cannot Spawn Items when player is dead!");;
+                return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Cannot Spawn Items when player is dead!");
             }
             
             // The target is the owner of the local avatar's view, which is normally the local
@@ -215,8 +215,8 @@ namespace TallaVex.Effects
                 // Only "Bread" selects BreadGroup; any other name, including unknown ones,
                 // spawns MilkGroup.
                 GameObject spawnedObject = item == "Bread"
-                    ? PhotonNetwork.InstantiateRoomObject($"BreadGroup", spawnPosition, validRotation)
-                    : PhotonNetwork.InstantiateRoomObject($"MilkGroup", spawnPosition, validRotation);
+                    ? PhotonNetwork.InstantiateRoomObject("BreadGroup", spawnPosition, validRotation)
+                    : PhotonNetwork.InstantiateRoomObject("MilkGroup", spawnPosition, validRotation);
                 success = spawnedObject != null;
             }
             catch (Exception e)

@@ -132,10 +132,9 @@ namespace TallaVex.Effects
 
                 MessageHandler.SendMessageToHost("update_haul", request.id, actorNumber, targetActor, payload);
 
-                var timeout = CrowdDelegates.SERVER_TIMEOUT;
                 // If the wait times out, RETRY is returned. The responder is removed in both the
                 // success and timeout paths.
-                if (completionSource.Task.Wait(timeout))
+                if (completionSource.Task.Wait(CrowdDelegates.SERVER_TIMEOUT))
                 {
                     var status = completionSource.Task.Result;
                     MessageHandler.RemoveResponder(request.id);
@@ -145,9 +144,9 @@ namespace TallaVex.Effects
                         // shown green and increase red, from the player's point of view.
                         CrowdControlMod.ActionQueue.Enqueue(() =>
                         {
-                            var Color = decrease ? UnityEngine.Color.green : UnityEngine.Color.red;
-                            var Text = decrease ? "CC Haul Goal Decreased!" : "CC Haul Goal Increased!";
-                            MyBox.Singleton<MissionUI>.Instance?.MissionText(Text, Color, Color, 1);
+                            var color = decrease ? Color.green : Color.red;
+                            var text = decrease ? "CC Haul Goal Decreased!" : "CC Haul Goal Increased!";
+                            MyBox.Singleton<MissionUI>.Instance?.MissionText(text, color, color, 1);
                         });
                     }
 

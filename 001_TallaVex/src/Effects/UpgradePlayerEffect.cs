@@ -169,7 +169,7 @@ namespace TallaVex.Effects
                     request.id,
                     myPlayerActorNumber,
                     targetPlayerActorNumber,
-                    new System.Collections.Generic.Dictionary<string, object>
+                    new Dictionary<string, object>
                     {
                         {"upgrade", upgradeType}
                     }
