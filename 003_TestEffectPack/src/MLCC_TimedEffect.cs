@@ -63,7 +63,7 @@ namespace TestEffectPack
     Name = "Giant Enemies",
     Duration = 60,
     Price = 50,
-    Morality = unchecked(Morality.lewd),
+    Morality = Morality.lewd,
     Description = "All enemies, inlcuding bosses, are now giant sized!",
     Categories = new string[1] { "Enemies" })]
     class GiantEnemies : MLCC_TimedEffect
@@ -185,9 +185,9 @@ namespace TestEffectPack
 
             PlayerController player = Base.player();
             // Only guns held at start get infinite ammo; guns picked up later keep normal ammo.
-            for (int i = 0; i < (player).inventory.AllGuns.Count; i++)
+            for (int i = 0; i < player.inventory.AllGuns.Count; i++)
             {
-                (player).inventory.AllGuns[i].InfiniteAmmo = true;
+                player.inventory.AllGuns[i].InfiniteAmmo = true;
             }
             return EffectResult.Success;
         }
@@ -195,12 +195,12 @@ namespace TestEffectPack
         public override bool OnStop(CCEffectInstance effectInstance, bool force)
         {
             PlayerController player = Base.player();
-            for (int i = 0; i < (player).inventory.AllGuns.Count; i++)
+            for (int i = 0; i < player.inventory.AllGuns.Count; i++)
             {
                 // Starter guns keep infinite ammo, since they have it by default.
-                if (!(player).inventory.AllGuns[i].StarterGunForAchievement)
+                if (!player.inventory.AllGuns[i].StarterGunForAchievement)
                 {
-                    (player).inventory.AllGuns[i].InfiniteAmmo = false;
+                    player.inventory.AllGuns[i].InfiniteAmmo = false;
                 }
             }
             return true;
@@ -282,7 +282,7 @@ namespace TestEffectPack
     Name = "Forced Rolls",
     Duration = 15,
     Price = 50,
-    Morality = unchecked(Morality.lewd),
+    Morality = Morality.lewd,
     Description = "Forced dodgerolls every 1-2 seconds, in random directions",
     Categories = new string[1] { "Rolling" })]
     class ForcedRolls : MLCC_TimedEffect
@@ -336,7 +336,7 @@ namespace TestEffectPack
     Name = "Disable Rolls",
     Duration = 30,
     Price = 50,
-    Morality = unchecked(Morality.lewd),
+    Morality = Morality.lewd,
     Description = "Disable dodge rolling entirely",
     Categories = new string[1] { "Rolling" })]
     class DisableRolls : MLCC_TimedEffect
@@ -650,11 +650,11 @@ class DodgeRollSpeedPatch
         if (Base.fastRolls)
         {
             // If both roll flags were set they cancel out; start checks keep them exclusive.
-            __result = (__result * 3);
+            __result = __result * 3;
         }
         if (Base.slowRolls)
         {
-            __result = (__result / 3);
+            __result = __result / 3;
         }
     }
 }

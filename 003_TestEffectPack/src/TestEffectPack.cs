@@ -304,9 +304,9 @@ namespace TestEffectPack
                 	"1bc2a07ef87741be90c37096910843ab", //blobuloid
                     "f905765488874846b7ff257ff81d6d0c"  //yellow chamber
                 };
-                // Random.Next excludes the upper bound, so this yields 0..11, exactly one index
-                // per entry in ids. Adding or removing an id requires changing the 12 to match.
-                int spawnIndex = Base.rand.Next(0, 12);
+                // Random.Next excludes the upper bound, so this yields exactly one index per entry
+                // in ids.
+                int spawnIndex = Base.rand.Next(0, ids.Length);
                 PlayerController player = Base.player();
                 player.CurrentRoom.AddSpecificEnemyToRoomProcedurally(ids[spawnIndex], true);
             }
@@ -366,8 +366,7 @@ namespace TestEffectPack
                 	"1bc2a07ef87741be90c37096910843ab", //blobuloid
                     "f905765488874846b7ff257ff81d6d0c"  //yellow chamber
                 };
-                // The bound 12 yields 0..11 and must match the length of ids.
-                int spawnIndex = Base.rand.Next(0, 12);
+                int spawnIndex = Base.rand.Next(0, ids.Length);
                 PlayerController player = Base.player();
                 player.CurrentRoom.AddSpecificEnemyToRoomProcedurally(ids[spawnIndex], true);
                 Base.spawnWait = 0;
